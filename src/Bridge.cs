@@ -24,7 +24,7 @@ namespace PortBridge {
         public string TargetHost;
         public bool ListenAll;            // false = 127.0.0.1 only (recommended), true = 0.0.0.0
         public bool English;
-        private string L(string zh, string en) { return English ? en : zh; }
+        internal string L(string zh, string en) { return English ? en : zh; }
 
         public int ConnectTimeoutMs = 5000;
 
