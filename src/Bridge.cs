@@ -88,8 +88,7 @@ namespace PortBridge {
                     l.Start(64);
                     m.Listener = l;
                     m.Running = true;
-                    PortMap captured = m;
-                    new Thread(delegate() { AcceptLoop(captured); }) { IsBackground = true }.Start();
+                    new Thread(delegate() { AcceptLoop(m); }) { IsBackground = true }.Start();
                     Log(L("监听 127.0.0.1:" + m.LocalPort + "  →  "   + TargetHost + ":" + m.RemotePort,
                           "Listen 127.0.0.1:" + m.LocalPort + "  ->  " + TargetHost + ":" + m.RemotePort));
                     started++;
