@@ -182,14 +182,14 @@ namespace PortBridge {
                     // are read.
                     if (idle >= 15000) { try { client.Close(); } catch { } try { remote.Close(); } catch { } all.Wait(2000); break; }
                 }
-                long up8 = Interlocked.Read(ref st[0]), down8 = Interlocked.Read(ref st[1]);
+                long upBytes = Interlocked.Read(ref st[0]), downBytes = Interlocked.Read(ref st[1]);
                 // total traffic for this connection divided by its duration
                 TimeSpan dur = DateTime.Now - opened;
                 // Clamps the duration to 1 s so the average rate never divides by zero. For
                 // example, 3000 bytes in 0.2 s is logged as 3000 B/s.
                 if (dur.TotalSeconds < 1) dur = TimeSpan.FromSeconds(1);
-                Log(tag + L(" 断开  上行 ", " closed  up ") + Fmt(up8) + L(" / 下行 ", " / down ") + Fmt(down8)
-                    + L("  用时 ", "  ") + (int)dur.TotalSeconds + L("s  均速 ", "s  avg ") + Fmt((long)((up8 + down8) / dur.TotalSeconds)) + "/s");
+                Log(tag + L(" 断开  上行 ", " closed  up ") + Fmt(upBytes) + L(" / 下行 ", " / down ") + Fmt(downBytes)
+                    + L("  用时 ", "  ") + (int)dur.TotalSeconds + L("s  均速 ", "s  avg ") + Fmt((long)((upBytes + downBytes) / dur.TotalSeconds)) + "/s");
             } catch (Exception ex) {
                 Interlocked.Increment(ref m.FailCount); Interlocked.Increment(ref TotalFail);
                 Log(tag + L(" 错误: ", " error: ") + ex.Message);
